@@ -1,0 +1,83 @@
+using Avalonia.Media;
+using CommunityToolkit.Mvvm.ComponentModel;
+using MiroRio.Core.Setup;
+
+namespace MiroRio.ViewModels;
+
+/// <summary>One checklist row. Exposes the Core <see cref="SetupStepDescriptor"/> data for
+/// binding, plus the step's detected state rendered as glyph, brush and label.</summary>
+public partial class SetupStepViewModel : ViewModelBase
+{
+    public SetupStepDescriptor Descriptor { get; }
+
+    // Forwarded from the descriptor so row bindings resolve directly on the view model.
+    public string Title => Descriptor.Title;
+    public string Description => Descriptor.Description;
+    public bool MutatesMachine => Descriptor.MutatesMachine;
+    public bool IsOpenRouterKey => Descriptor.Id == "openrouter-key";
+    public bool IsClaudeCode => Descriptor.Id == "claude-code";
+    public bool IsClaudeCodeAndWindows => IsClaudeCode && OperatingSystem.IsWindows();
+    public bool IsGitHubAccount => Descriptor.Id == "github-account";
+    public bool IsGitStep => Descriptor.Id == "git";
+    public bool HasCustomAction => IsOpenRouterKey || IsGitHubAccount || IsGitStep;
+
+    // StatusGlyph/StatusBrush/StatusLabel re-render when [State] changes.
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusGlyph)),
+     NotifyPropertyChangedFor(nameof(StatusBrush)), NotifyPropertyChangedFor(nameof(StatusLabel))]
+    private StepState state;
+
+    /// <summary>Detail/error text of the last outcome.</summary>
+    [ObservableProperty] private string detail = string.Empty;
+
+    /// <summary>Detected version of the last outcome; <c>null</c> when none was reported.</summary>
+    [ObservableProperty] private string? version;
+
+    public SetupStepViewModel(SetupStepDescriptor descriptor, bool isRequired = true) =>
+        (Descriptor, IsRequired) = (descriptor, isRequired);
+
+    public bool IsRequired { get; }
+
+    public string RequirementLabel => IsRequired ? "必要" : "選填";
+
+    public void Apply(StepOutcome outcome)
+    {
+        State = outcome.State;
+        Detail = outcome.Detail;
+        Version = outcome.Version;
+    }
+
+    public string StatusGlyph => State switch
+    {
+        StepState.Passed => "✓",
+        StepState.Failed => "✕",
+        StepState.NeedsInstall => "!",
+        StepState.RequiresAction => "→",
+        StepState.Checking => "…",
+        StepState.Skipped => "–",
+        _ => "?"
+    };
+
+    public IBrush StatusBrush => Brush(State switch
+    {
+        StepState.Passed       => "#16A34A",   // green
+        StepState.Failed       => "#DC2626",   // red
+        StepState.NeedsInstall => "#D97706",   // orange
+        StepState.RequiresAction => "#2563EB", // blue
+        StepState.Checking     => "#6B7280",   // gray
+        StepState.Skipped      => "#9CA3AF",   // gray
+        _                      => "#9CA3AF"    // gray
+    });
+
+    public string StatusLabel => State switch
+    {
+        StepState.Passed => "完成",
+        StepState.Failed => "失敗",
+        StepState.NeedsInstall => "未安裝",
+        StepState.RequiresAction => "待處理",
+        StepState.Checking => "檢查中",
+        StepState.Skipped => "已略過",
+        _ => "未檢測"
+    };
+
+    private static IBrush Brush(string hex) => new SolidColorBrush(Color.Parse(hex));
+}

@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+
+namespace MiroRio.Views;
+
+public partial class OpenRouterKeyChoiceDialog : Window
+{
+    public OpenRouterKeyChoiceDialog()
+    {
+        InitializeComponent();
+        HaveKeyButton.Click += (_, _) => Close(OpenRouterKeyChoice.HaveKey);
+        NeedKeyButton.Click += (_, _) => Close(OpenRouterKeyChoice.NeedKey);
+        CancelButton.Click += (_, _) => Close(null);
+    }
+}

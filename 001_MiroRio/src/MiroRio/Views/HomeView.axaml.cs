@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MiroRio.Views;
+
+public partial class HomeView : UserControl
+{
+    public HomeView()
+    {
+        InitializeComponent();
+    }
+}

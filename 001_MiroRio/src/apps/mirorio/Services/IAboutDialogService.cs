@@ -1,0 +1,6 @@
+namespace MiroRio.Services;
+
+public interface IAboutDialogService
+{
+    Task ShowAsync();
+}

@@ -1,0 +1,7 @@
+namespace MiroRio.Services;
+
+public interface IAutoStartService
+{
+    bool IsAutoStartEnabled();
+    bool SetAutoStart(bool enable);
+}

@@ -1,0 +1,6 @@
+namespace MiroRio.Services;
+
+public interface IOpenRouterKeySetupService
+{
+    Task<OpenRouterKeySetupResult> ObtainKeyAsync();
+}

@@ -1,0 +1,6 @@
+namespace MiroRio.Services;
+
+public interface ISettingsDialogService
+{
+    Task ShowAsync();
+}

@@ -1,0 +1,16 @@
+using MiroRio.Models;
+
+namespace MiroRio.Views;
+
+public enum OpenRouterKeyChoice
+{
+    HaveKey,
+    NeedKey,
+}
+
+public enum StepStatusType
+{
+    Ok,
+    Failed,
+    Warning,
+}

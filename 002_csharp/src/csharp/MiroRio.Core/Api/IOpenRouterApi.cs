@@ -1,0 +1,11 @@
+namespace MiroRio.Core.Api;
+/// <summary>OpenRouter key helpers. Both methods are network-only.</summary>
+public interface IOpenRouterApi
+{
+    /// <summary>Validate a key with no model inference: GET /key with the
+    /// key as a Bearer token.</summary>
+    Task<KeyValidation> ValidateKeyAsync(string apiKey, CancellationToken ct = default);
+
+    /// <summary>Server-side PKCE code->key exchange (spec §2.2 step 6).</summary>
+    Task<OAuthExchangeResult> ExchangeCodeAsync(string code, string codeVerifier, CancellationToken ct = default);
+}

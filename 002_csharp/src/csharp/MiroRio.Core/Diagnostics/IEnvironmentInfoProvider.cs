@@ -1,0 +1,7 @@
+namespace MiroRio.Core.Diagnostics;
+/// <summary>Collects the environment and tooling sections of the report.</summary>
+public interface IEnvironmentInfoProvider
+{
+    /// <summary>Returns the environment description together with the tool versions.</summary>
+    Task<(EnvironmentInfo, ToolingInfo)> CollectAsync(CancellationToken ct = default);
+}

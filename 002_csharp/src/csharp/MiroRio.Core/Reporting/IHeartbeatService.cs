@@ -1,0 +1,9 @@
+namespace MiroRio.Core.Reporting;
+/// <summary>POST /api/nat-client/heartbeat — site-online analytics only, no
+/// club association (spec §0.4).</summary>
+public interface IHeartbeatService
+{
+    /// <summary>Sends the heartbeat. Best-effort and analytics-only: returns
+    /// <c>false</c> when it was not delivered.</summary>
+    Task<bool> SendAsync(CancellationToken ct = default);
+}

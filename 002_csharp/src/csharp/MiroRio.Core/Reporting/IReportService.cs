@@ -1,0 +1,7 @@
+namespace MiroRio.Core.Reporting;
+/// <summary>POST /api/nat-client/reports — the setup report submission.</summary>
+public interface IReportService
+{
+    /// <summary>Serializes <paramref name="report"/> and submits it.</summary>
+    Task<ReportOutcome> SubmitAsync(SetupReport report, CancellationToken ct = default);
+}

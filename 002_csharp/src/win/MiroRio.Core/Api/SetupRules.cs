@@ -1,0 +1,3 @@
+namespace MiroRio.Core.Api;
+
+public sealed record SetupStepPlanItem(string Id, bool Required, int Position);
