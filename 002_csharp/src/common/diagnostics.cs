@@ -2,7 +2,7 @@ namespace MiroRio.Core.Diagnostics;
 
 public sealed record OsInfo(string Platform, string Version, string Arch);
 
-public sealed record NetworkAdapterInfo(string Name, string Kind, long? SpeedMbps);
+public sealed record NetworkAdapterInfo(string Name, string Kind, long? SpeedMbps = null);
 
 public sealed record HardwareInfo(
     string Cpu,

@@ -71,15 +71,15 @@ public sealed class NetworkProbe : INetworkProbe
             using TcpClient client = new();
             await client.ConnectAsync(host, port, timeout.Token);
 
-            return new ReachabilityResult(target, "tcp", IsReachable: true, (int)stopwatch.ElapsedMilliseconds, ErrorKind: null);
+            return new ReachabilityResult(target, "tcp", Ok: true, (int)stopwatch.ElapsedMilliseconds, ErrorCode: null);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new ReachabilityResult(target, "tcp", IsReachable: false, null, ErrorKind: "timeout");
+            return new ReachabilityResult(target, "tcp", Ok: false, null, ErrorCode: "timeout");
         }
         catch (SocketException ex)
         {
-            return new ReachabilityResult(target, "tcp", IsReachable: false, null, ErrorKind: Classify(ex));
+            return new ReachabilityResult(target, "tcp", Ok: false, null, ErrorCode: Classify(ex));
         }
     }
 
@@ -98,16 +98,16 @@ public sealed class NetworkProbe : INetworkProbe
             using HttpRequestMessage request = new(HttpMethod.Head, uri);
             using HttpResponseMessage response = await _http.SendAsync(request, timeout.Token);
 
-            return new ReachabilityResult(target, "https", IsReachable: true, (int)stopwatch.ElapsedMilliseconds, ErrorKind: null);
+            return new ReachabilityResult(target, "https", Ok: true, (int)stopwatch.ElapsedMilliseconds, ErrorCode: null);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new ReachabilityResult(target, "https", IsReachable: false, null, ErrorKind: "timeout");
+            return new ReachabilityResult(target, "https", Ok: false, null, ErrorCode: "timeout");
         }
         catch (HttpRequestException ex)
         {
             string kind = ex.InnerException is SocketException socket ? Classify(socket) : "http-error";
-            return new ReachabilityResult(target, "https", IsReachable: false, null, ErrorKind: kind);
+            return new ReachabilityResult(target, "https", Ok: false, null, ErrorCode: kind);
         }
     }
 
@@ -143,7 +143,7 @@ public sealed class NetworkProbe : INetworkProbe
                 : default;
 
             IpInfo info = new(
-                Address: StringOrNull(root, "ip"),
+                PublicIp: StringOrNull(root, "ip"),
                 City: StringOrNull(root, "city"),
                 Region: StringOrNull(root, "region"),
                 Country: StringOrNull(root, "country"),
@@ -228,7 +228,7 @@ public sealed class NetworkProbe : INetworkProbe
 
             if (timedOut)
             {
-                hops.Add(new TracerouteHop(ttl, Address: null, Hostname: null, Rtt: null));
+                hops.Add(new TracerouteHop(ttl, Address: null, Hostname: null, RoundTripMs: null));
                 if (++consecutiveSilent >= ConsecutiveSilentHopsBeforeGivingUp)
                 {
                     return (hops, false);
@@ -327,7 +327,7 @@ public sealed class NetworkProbe : INetworkProbe
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return (new TracerouteHop(ttl, Address: null, Hostname: null, Rtt: null), ReachedTarget: false);
+            return (new TracerouteHop(ttl, Address: null, Hostname: null, RoundTripMs: null), ReachedTarget: false);
         }
     }
 

@@ -16,7 +16,7 @@ public sealed class LocalJsonReportService : IReportService
     }
 
     /// <remarks>`%LOCALAPPDATA%` / `~/Library/Application Support` 皆為各平台的使用者本機資料位置。</remarks>
-    public string DirectoryPath => _ops.Platform == MachinePlatform.Windows
+    public string DirectoryPath => _ops.Platform == OsPlatform.Windows
         ? _ops.HomePath("AppData", "Local", "mirorio", "reports")
         : _ops.HomePath("Library", "Application Support", "mirorio", "reports");
 

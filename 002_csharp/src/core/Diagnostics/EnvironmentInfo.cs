@@ -87,12 +87,12 @@ public sealed class EnvironmentInfoCollector : IEnvironmentInfoProvider
         if (isWindows)
         {
             ProcessResult version = await this.ops.RunShellAsync(
-                "$PSVersionTable.PSVersion.ToString()", cancellationToken: ct);
+                "$PSVersionTable.PSVersion.ToString()", ct: ct);
             return ("powershell", Trimmed(version));
         }
 
-        ProcessResult shell = await this.ops.RunShellAsync("printf %s \"$SHELL\"", cancellationToken: ct);
-        ProcessResult zsh = await this.ops.RunAsync("zsh", ["--version"], cancellationToken: ct);
+        ProcessResult shell = await this.ops.RunShellAsync("printf %s \"$SHELL\"", ct: ct);
+        ProcessResult zsh = await this.ops.RunAsync("zsh", ["--version"], ct: ct);
         return (Trimmed(shell), Trimmed(zsh));
     }
 
@@ -108,7 +108,7 @@ public sealed class EnvironmentInfoCollector : IEnvironmentInfoProvider
             return IsWindowsAdministrator();
         }
 
-        ProcessResult id = await this.ops.RunAsync("id", ["-u"], cancellationToken: ct);
+        ProcessResult id = await this.ops.RunAsync("id", ["-u"], ct: ct);
         return id.Success && int.TryParse(id.StandardOutput.Trim(), out int uid)
             ? uid == 0
             : null;
@@ -139,12 +139,12 @@ public sealed class EnvironmentInfoCollector : IEnvironmentInfoProvider
             "  'HKCU:\\SOFTWARE\\Microsoft\\EdgeUpdate\\Clients\\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}'",
             ")",
             "foreach ($p in $paths) { $v = (Get-ItemProperty -Path $p -Name pv -ErrorAction SilentlyContinue).pv; if ($v) { $v; break } }");
-        return Trimmed(await this.ops.RunShellAsync(script, cancellationToken: ct));
+        return Trimmed(await this.ops.RunShellAsync(script, ct: ct));
     }
 
     private async Task<string?> FirstLineAsync(string executable, IReadOnlyList<string> arguments, CancellationToken ct)
     {
-        return Trimmed(await this.ops.RunAsync(executable, arguments, cancellationToken: ct));
+        return Trimmed(await this.ops.RunAsync(executable, arguments, ct: ct));
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ public sealed class GitStep : ISetupStep
         var name = context.Profile?.Name ?? "<你的名字>";
         var key = PrivateKeyPath(context);
 
-        var installGit = context.Ops.Platform == SetupPlatform.Windows
+        var installGit = context.Ops.Platform == OsPlatform.Windows
             ? "winget install --id Git.Git -e --accept-source-agreements --accept-package-agreements"
             : "xcode-select --install";
 
@@ -36,7 +36,7 @@ public sealed class GitStep : ISetupStep
     {
         var ops = context.Ops;
 
-        var version = await ops.RunAsync("git", ["--version"], cancellationToken: ct);
+        var version = await ops.RunAsync("git", ["--version"], ct: ct);
         if (!version.Success)
         {
             return new StepOutcome(StepState.Missing, "尚未安裝 Git。", ErrorCode: ToolOutput.Classify(version));
@@ -74,7 +74,7 @@ public sealed class GitStep : ISetupStep
     {
         var ops = context.Ops;
 
-        var version = await ops.RunAsync("git", ["--version"], cancellationToken: ct);
+        var version = await ops.RunAsync("git", ["--version"], ct: ct);
         if (!version.Success)
         {
             var install = await InstallGitAsync(context, log, ct);
@@ -87,8 +87,8 @@ public sealed class GitStep : ISetupStep
         if (context.Profile is { } profile)
         {
             log.Report("設定 git user.name / user.email…");
-            await ops.RunAsync("git", ["config", "--global", "user.name", profile.Name], cancellationToken: ct);
-            await ops.RunAsync("git", ["config", "--global", "user.email", profile.Email], cancellationToken: ct);
+            await ops.RunAsync("git", ["config", "--global", "user.name", profile.Name], ct: ct);
+            await ops.RunAsync("git", ["config", "--global", "user.email", profile.Email], ct: ct);
         }
         else
         {
@@ -106,7 +106,7 @@ public sealed class GitStep : ISetupStep
                 "ssh-keygen",
                 ["-t", "ed25519", "-C", email, "-N", "", "-f", keyPath],
                 log: log,
-                cancellationToken: ct);
+                ct: ct);
 
             if (!keygen.Success)
             {
@@ -129,18 +129,18 @@ public sealed class GitStep : ISetupStep
     {
         var ops = context.Ops;
 
-        if (ops.Platform == SetupPlatform.Windows)
+        if (ops.Platform == OsPlatform.Windows)
         {
             log.Report("以 winget 安裝 Git…");
             var install = await ops.RunAsync(
                 "winget",
                 ["install", "--id", "Git.Git", "-e", "--accept-source-agreements", "--accept-package-agreements"],
                 log: log,
-                cancellationToken: ct);
+                ct: ct);
 
             if (!install.Success)
             {
-                var recheck = await ops.RunAsync("git", ["--version"], cancellationToken: ct);
+                var recheck = await ops.RunAsync("git", ["--version"], ct: ct);
                 if (!recheck.Success)
                 {
                     return new StepOutcome(StepState.Failed,
@@ -153,20 +153,20 @@ public sealed class GitStep : ISetupStep
         }
 
         log.Report("要求安裝 Xcode Command Line Tools…");
-        await ops.RunAsync("xcode-select", ["--install"], cancellationToken: ct);
+        await ops.RunAsync("xcode-select", ["--install"], ct: ct);
         return new StepOutcome(StepState.NeedsUserAction,
             "已開啟 Xcode Command Line Tools 安裝視窗，請按「安裝」完成後再執行這一步。");
     }
 
     private static async Task<string?> ConfigValueAsync(IPlatformOps ops, string key, CancellationToken ct)
     {
-        var result = await ops.RunAsync("git", ["config", "--global", key], cancellationToken: ct);
+        var result = await ops.RunAsync("git", ["config", "--global", key], ct: ct);
         var value = result.StandardOutput.Trim();
         return result.Success && value.Length > 0 ? value : null;
     }
 
     private static Task<ProcessResult> AuthenticateAsync(IPlatformOps ops, CancellationToken ct)
-        => ops.RunAsync("ssh", ["-o", "StrictHostKeyChecking=accept-new", "-T", SshHost], cancellationToken: ct);
+        => ops.RunAsync("ssh", ["-o", "StrictHostKeyChecking=accept-new", "-T", SshHost], ct: ct);
 
     public static string PrivateKeyPath(IPlatformOps ops)
         => ops.HomePath(".ssh", "id_ed25519");

@@ -3,5 +3,5 @@ namespace MiroRio.Core.Diagnostics;
 public interface IEnvironmentInfoProvider
 {
     /// <summary>Returns the environment description together with the tool versions.</summary>
-    Task<(EnvironmentInfo, ToolingInfo)> CollectAsync(CancellationToken ct = default);
+    Task<(EnvironmentInfo Environment, ToolingInfo Tooling)> CollectAsync(CancellationToken ct = default);
 }

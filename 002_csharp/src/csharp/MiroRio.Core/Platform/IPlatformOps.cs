@@ -15,12 +15,12 @@ public interface IPlatformOps
     /// <summary>Runs an executable with an argument vector.</summary>
     Task<ProcessResult> RunAsync(string executable, IReadOnlyList<string> arguments,
         IReadOnlyDictionary<string, string>? extraEnvironment = null,
-        IProgress<string>? progress = null, CancellationToken ct = default);
+        IProgress<string>? log = null, CancellationToken ct = default);
 
     /// <summary>Runs a script through the platform shell.</summary>
     Task<ProcessResult> RunShellAsync(string script,
         IReadOnlyDictionary<string, string>? extraEnvironment = null,
-        IProgress<string>? progress = null, CancellationToken ct = default);
+        IProgress<string>? log = null, CancellationToken ct = default);
 
     /// <summary>Resolves an executable on the path, or <c>null</c> when it is not found.</summary>
     Task<string?> WhichAsync(string executable, CancellationToken ct = default);

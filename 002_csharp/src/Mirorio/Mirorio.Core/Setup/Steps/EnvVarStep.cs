@@ -16,7 +16,7 @@ public sealed class EnvVarStep : ISetupStep
         string Set(string name, string value)
             => $"[Environment]::SetEnvironmentVariable('{name}', '{value}', 'User')";
 
-        if (context.Ops.Platform == SetupPlatform.Windows)
+        if (context.Ops.Platform == OsPlatform.Windows)
         {
             return
             [
@@ -90,7 +90,7 @@ public sealed class EnvVarStep : ISetupStep
 
         context.OpenRouterKey = key.Trim();
 
-        log.Report(context.Ops.Platform == SetupPlatform.Windows
+        log.Report(context.Ops.Platform == OsPlatform.Windows
             ? "寫入使用者環境變數…"
             : "寫入 ~/.zshrc 的受管區塊…");
 

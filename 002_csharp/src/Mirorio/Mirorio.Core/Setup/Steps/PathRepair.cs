@@ -30,7 +30,7 @@ internal static class PathRepair
     internal static async Task EnsureOnUserPathAsync(
         StepContext context, string directory, CancellationToken ct, IProgress<string>? log = null)
     {
-        if (context.Ops.Platform == SetupPlatform.Windows)
+        if (context.Ops.Platform == OsPlatform.Windows)
         {
             try
             {
@@ -57,12 +57,12 @@ internal static class PathRepair
     }
 
     private static char Separator(StepContext context)
-        => context.Ops.Platform == SetupPlatform.Windows ? ';' : ':';
+        => context.Ops.Platform == OsPlatform.Windows ? ';' : ':';
 
     private static bool Contains(
         string path, string directory, char separator, StepContext context)
     {
-        var comparison = context.Ops.Platform == SetupPlatform.Windows
+        var comparison = context.Ops.Platform == OsPlatform.Windows
             ? StringComparison.OrdinalIgnoreCase
             : StringComparison.Ordinal;
 
