@@ -21,9 +21,18 @@ public partial class SetupStepViewModel : ViewModelBase
     public bool IsGitStep => Descriptor.Id == "git";
     public bool HasCustomAction => IsOpenRouterKey || IsGitHubAccount || IsGitStep;
 
+    // One button per row: the key and GitHub rows have their own, the git row the generic one,
+    // the rest 執行 until the step is done.
+    public bool Verified => State == StepState.Ok || HasCustomAction;
+    public bool ShowInstallAction => IsGitStep;
+
+    /// <summary>The commands the step would run, as the runner plans them.</summary>
+    public string CommandPreview { get; init; } = "";
+
     // StatusGlyph/StatusBrush/StatusLabel re-render when [State] changes.
     [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusGlyph)),
      NotifyPropertyChangedFor(nameof(StatusBrush)), NotifyPropertyChangedFor(nameof(StatusLabel))]
+    [NotifyPropertyChangedFor(nameof(Verified))]
     private StepState state;
 
     /// <summary>Detail/error text of the last outcome.</summary>
@@ -48,10 +57,10 @@ public partial class SetupStepViewModel : ViewModelBase
 
     public string StatusGlyph => State switch
     {
-        StepState.Passed => "✓",
+        StepState.Ok => "✓",
         StepState.Failed => "✕",
-        StepState.NeedsInstall => "!",
-        StepState.RequiresAction => "→",
+        StepState.Missing => "!",
+        StepState.NeedsUserAction => "→",
         StepState.Checking => "…",
         StepState.Skipped => "–",
         _ => "?"
@@ -59,10 +68,10 @@ public partial class SetupStepViewModel : ViewModelBase
 
     public IBrush StatusBrush => Brush(State switch
     {
-        StepState.Passed       => "#16A34A",   // green
+        StepState.Ok       => "#16A34A",   // green
         StepState.Failed       => "#DC2626",   // red
-        StepState.NeedsInstall => "#D97706",   // orange
-        StepState.RequiresAction => "#2563EB", // blue
+        StepState.Missing => "#D97706",   // orange
+        StepState.NeedsUserAction => "#2563EB", // blue
         StepState.Checking     => "#6B7280",   // gray
         StepState.Skipped      => "#9CA3AF",   // gray
         _                      => "#9CA3AF"    // gray
@@ -70,10 +79,10 @@ public partial class SetupStepViewModel : ViewModelBase
 
     public string StatusLabel => State switch
     {
-        StepState.Passed => "完成",
+        StepState.Ok => "完成",
         StepState.Failed => "失敗",
-        StepState.NeedsInstall => "未安裝",
-        StepState.RequiresAction => "待處理",
+        StepState.Missing => "未安裝",
+        StepState.NeedsUserAction => "待處理",
         StepState.Checking => "檢查中",
         StepState.Skipped => "已略過",
         _ => "未檢測"

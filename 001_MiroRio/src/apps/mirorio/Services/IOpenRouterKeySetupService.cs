@@ -1,3 +1,5 @@
+using MiroRio.Models;
+
 namespace MiroRio.Services;
 
 public interface IOpenRouterKeySetupService

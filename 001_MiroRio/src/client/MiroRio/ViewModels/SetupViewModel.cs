@@ -13,6 +13,7 @@ using MiroRio.Core.Api;
 using MiroRio.Core.Reporting;
 using MiroRio.Core.Setup;
 using MiroRio.Core.Setup.Steps;
+using MiroRio.Models;
 using MiroRio.Services;
 
 namespace MiroRio.ViewModels;
@@ -54,7 +55,8 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             ? SetupStepCatalog.All
             : SetupPlanResolver.Resolve(plan).Steps;
         foreach (var s in descriptors)
-            Steps.Add(new SetupStepViewModel(s, plan?.IsRequired(s.Id) ?? true));
+            Steps.Add(new SetupStepViewModel(s, plan?.IsRequired(s.Id) ?? true)
+            { CommandPreview = string.Join("\n", runner.PlannedCommands(s)) });
         UpdateSummary();
 
         // 啟動定時回報與每秒更新相對時間的計時器
@@ -81,7 +83,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
         {
             using var lease = await _runner.AcquireExclusiveAsync();
             AppendLog("開始檢測環境…");
-            foreach (var step in Steps) step.State = StepState.Detecting;
+            foreach (var step in Steps) step.State = StepState.Checking;
             foreach (var step in Steps)
             {
                 step.Apply(await _runner.DetectAsync(step.Descriptor));
@@ -100,7 +102,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
     public async Task InstallAllAsync()
     {
         if (IsBusy) return;
-        var pending = Steps.Where(s => s.State is not (StepState.Ready or StepState.Skipped)).ToList();
+        var pending = Steps.Where(s => s.State is not (StepState.Ok or StepState.Skipped)).ToList();
         if (pending.Count == 0) { AppendLog("所有步驟都已完成，無需安裝。"); return; }
         if (pending.Any(s => s.MutatesMachine))
         {
@@ -201,19 +203,19 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             if (result.Key is null) { AppendLog(result.ErrorDetail is not null ? $"取得 OpenRouter 金鑰失敗：{result.ErrorDetail}" : "已取消。"); return; }
             _runner.Context.OpenRouterKey = result.Key;
             var step = Steps.First(s => s.Descriptor.Id == "openrouter-key");
-            step.State = StepState.Detecting;
+            step.State = StepState.Checking;
             step.Apply(await _runner.DetectAsync(step.Descriptor));
             AppendLog($"{step.Title}：{step.StatusLabel}{FormatDetail(step)}");
             UpdateSummary();
 
             // 金鑰步驟就緒後，自動將 Anthropic 環境變數寫入使用者層級
-            if (step.State == StepState.Ready)
+            if (step.State == StepState.Ok)
             {
                 await _runner.Context.Ops.SetUserEnvironmentVariablesAsync(MiroRio.Core.Setup.Steps.AnthropicEnvironment.BuildAll(result.Key), CancellationToken.None);
                 var envStep = Steps.FirstOrDefault(s => s.Descriptor.Id == "env-vars");
                 if (envStep is not null)
                 {
-                    envStep.State = StepState.Detecting;
+                    envStep.State = StepState.Checking;
                     envStep.Apply(await _runner.DetectAsync(envStep.Descriptor));
                     AppendLog($"{envStep.Title}：{envStep.StatusLabel}{FormatDetail(envStep)}");
                     UpdateSummary();
@@ -249,7 +251,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
                 var step = Steps.FirstOrDefault(s => s.Descriptor.Id == "github-account");
                 if (step is not null)
                 {
-                    step.State = StepState.Detecting;
+                    step.State = StepState.Checking;
                     step.Apply(await _runner.DetectAsync(step.Descriptor));
                     AppendLog($"{step.Title}：{step.StatusLabel}{FormatDetail(step)}");
                     UpdateSummary();
@@ -283,7 +285,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             var step = Steps.FirstOrDefault(s => s.Descriptor.Id == "git");
             if (step is not null)
             {
-                step.State = StepState.Detecting;
+                step.State = StepState.Checking;
                 step.Apply(await _runner.DetectAsync(step.Descriptor));
                 AppendLog($"{step.Title}：{step.StatusLabel}{FormatDetail(step)}");
                 UpdateSummary();
@@ -316,7 +318,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             if (!await _confirm.ConfirmCommandsAsync($"即將執行：{step.Title}", commands))
             { AppendLog($"已略過 {step.Title}。"); step.State = StepState.Skipped; UpdateSummary(); return; }
         }
-        step.State = StepState.Detecting;
+        step.State = StepState.Checking;
 
         // 開啟視窗化 Terminal GUI
         var main = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
@@ -344,7 +346,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
         try
         {
             step.Apply(await _runner.ExecuteAsync(step.Descriptor, progress, CancellationToken.None));
-            if (step.State == StepState.Ready)
+            if (step.State == StepState.Ok)
                 terminalDialog.MarkFinished(true, $"{step.Title} 成功：{step.Detail}");
             else if (step.State == StepState.Skipped)
                 terminalDialog.MarkFinished(true, $"{step.Title} 已略過：{step.Detail}");
@@ -395,7 +397,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
 
     private void UpdateSummary()
     {
-        var done = Steps.Count(s => s.State == StepState.Ready);
+        var done = Steps.Count(s => s.State == StepState.Ok);
         ProgressSummary = $"{done} / {Steps.Count} 項完成";
     }
 
