@@ -50,7 +50,7 @@ public partial class App : Application
             var integration = new DesktopIntegration(window, desktop);
 
             window.DataContext = new MainWindowViewModel(auth, api, new VelopackUpdateService(), autoStart, engine,
-                new WindowConfirmDialogService(Owner), reporter, new NoopOpenRouterKeySetupService(), heartbeat, integration,
+                new WindowConfirmDialogService(Owner), reporter, new OpenRouterKeySetupService(Owner, openRouter), heartbeat, integration,
                 new AboutDialogService(Owner, version, options.BaseAddress, machine),
                 new DiagnosticsViewerService(Owner, reporter), new SettingsDialogService(Owner, autoStart),
                 localReports.DirectoryPath, version);
