@@ -98,6 +98,10 @@ public sealed class ReportingTests : IDisposable
         var both = await new FallbackReportService(new FixedReports(false, "離線；"), new FixedReports(false, "磁碟滿")).SubmitAsync(Build());
         Assert.False(both.Delivered);
         Assert.Equal("離線；磁碟滿", both.Detail);
+
+        var conflict = new HttpReportService(new FakeHttp(HttpStatusCode.Conflict).Client(), Backend, () => "tok");
+        var saved = await new FallbackReportService(conflict, new FixedReports(true, "本機")).SubmitAsync(Build());
+        Assert.True(saved.ConfigurationChanged);
     }
 
     [Fact]

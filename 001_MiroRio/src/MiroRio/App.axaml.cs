@@ -49,14 +49,15 @@ public partial class App : Application
             var autoStart = new AutoStartService();
             var integration = new DesktopIntegration(window, desktop);
 
-            window.DataContext = new MainWindowViewModel(auth, api, new VelopackUpdateService(), autoStart, engine,
+            var viewModel = new MainWindowViewModel(auth, api, new VelopackUpdateService(), autoStart, engine,
                 new WindowConfirmDialogService(Owner), reporter, new OpenRouterKeySetupService(Owner, openRouter), heartbeat, integration,
                 new AboutDialogService(Owner, version, options.BaseAddress, machine),
                 new DiagnosticsViewerService(Owner, reporter), new SettingsDialogService(Owner, autoStart),
                 localReports.DirectoryPath, version);
+            window.DataContext = viewModel;
             desktop.MainWindow = window;
             ShowTrayIcon(integration);
-            window.Opened += async (_, _) => await ((MainWindowViewModel)window.DataContext).StartAsync();
+            _ = viewModel.StartAsync();
         }
 
         base.OnFrameworkInitializationCompleted();

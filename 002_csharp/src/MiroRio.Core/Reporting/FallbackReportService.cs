@@ -25,7 +25,7 @@ public sealed class FallbackReportService : IReportService
 
         var second = await _fallback.SubmitAsync(report, ct);
         return second.Delivered
-            ? new ReportOutcome(true, first.Detail + second.Detail)
-            : new ReportOutcome(false, first.Detail + second.Detail);
+            ? new ReportOutcome(true, first.Detail + second.Detail, first.ConfigurationChanged)
+            : new ReportOutcome(false, first.Detail + second.Detail, first.ConfigurationChanged);
     }
 }
