@@ -52,6 +52,20 @@ app.MapGet("/auth/pelnolin", (string redirect_uri) =>
         """, "text/html; charset=utf-8");
 });
 
+// The pre-camp checklist that 說明 → 行前準備清單 opens in the browser (no sign-in): each camp's plan.
+app.MapGet("/checklist", () =>
+{
+    var camps = string.Concat(Events().Where(e => e!["steps"] is not null).Select(camp => $"""
+        <h3>{Html((string)camp!["name"]!)}</h3><p>{Html((string?)camp["start_date"] ?? "")} – {Html((string?)camp["end_date"] ?? "")}</p>
+        <ol>{string.Concat(camp["steps"]!.AsArray().OrderBy(step => (int?)step!["position"]).Select(step =>
+            $"<li>{Html((string)step!["id"]!)}（{((bool?)step["required"] == true ? "必要" : "選用")}）</li>"))}</ol>
+        """));
+    return Results.Content($"""
+        <!doctype html><html lang="zh-Hant"><meta charset="utf-8"><title>PELNOLIN 行前準備清單</title>
+        <body style="font-family:sans-serif;margin:40px"><h2>行前準備清單</h2>{camps}</body></html>
+        """, "text/html; charset=utf-8");
+});
+
 app.MapPost("/auth/pelnolin/confirm", async (HttpRequest request) =>
 {
     var form = await request.ReadFormAsync();
