@@ -27,6 +27,12 @@ public sealed class DiagnosticsTests
             Assert.Equal(Environment.ProcessorCount, root.GetProperty("hardware").GetProperty("cores").GetInt32());
             Assert.Equal(Environment.UserName, root.GetProperty("environment").GetProperty("user_name").GetString());
             Assert.Equal(6, root.GetProperty("network").GetProperty("reachability").GetArrayLength());
+            // Where this process may open an ICMP socket, the loopback backend is the first and last hop.
+            if (root.GetProperty("network").TryGetProperty("traceroute", out var trace))
+            {
+                Assert.True(trace.GetProperty("reached_target").GetBoolean());
+                Assert.Equal(1, trace.GetProperty("hops").GetArrayLength());
+            }
             Assert.Equal(Environment.GetEnvironmentVariable("PATH"),
                 root.GetProperty("environment_variables").GetProperty("process").GetProperty("path").GetString());
             Assert.Equal(8, root.GetProperty("steps").GetArrayLength());

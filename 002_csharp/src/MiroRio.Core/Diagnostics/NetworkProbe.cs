@@ -172,8 +172,8 @@ public sealed class NetworkProbe : INetworkProbe
 
     /// <summary>
     /// Windows traces use the ICMP Ping API (IP_OPTION_INFORMATION), which
-    /// works without raw-socket privileges. Everywhere else a raw ICMP socket
-    /// is attempted and the trace is abandoned if the OS refuses to open one.
+    /// works without raw-socket privileges. Everywhere else an ICMP socket (raw,
+    /// datagram on macOS) is attempted and the trace is abandoned if the OS refuses to open one.
     /// </summary>
     private static async Task<TracerouteResult> TracerouteAsync(string host, CancellationToken ct)
     {
@@ -299,7 +299,14 @@ public sealed class NetworkProbe : INetworkProbe
     {
         Stopwatch stopwatch = Stopwatch.StartNew();
 
-        using Socket socket = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Icmp) { Ttl = (short)ttl };
+        // macOS's unprivileged datagram ICMP socket gets every reply with its IP header; Linux's gets
+        // neither the header nor time-exceeded replies, so there a raw socket is used instead.
+        using Socket socket = new(AddressFamily.InterNetwork, OperatingSystem.IsMacOS() ? SocketType.Dgram : SocketType.Raw, ProtocolType.Icmp) { Ttl = (short)ttl };
+        if (OperatingSystem.IsLinux())
+        {
+            socket.SetRawSocketOption(255, 1, BitConverter.GetBytes(1 << 8)); // SOL_RAW, ICMP_FILTER: drop type 8
+        }
+
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(Timeout);
 
