@@ -11,6 +11,13 @@ using MiroRio.Core.Setup.Steps;
 
 namespace MiroRio.Views;
 
+public enum StepStatusType
+{
+    Ok,
+    Failed,
+    Warning,
+}
+
 public partial class GitSshChecklistDialog : Window
 {
     private static readonly Geometry CheckIconData = Geometry.Parse("M9 16.17L4.83 12l-1.42 1.41L9 19 21 7l-1.41-1.41z");

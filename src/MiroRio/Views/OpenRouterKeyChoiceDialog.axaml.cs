@@ -3,6 +3,12 @@ using Avalonia.Interactivity;
 
 namespace MiroRio.Views;
 
+public enum OpenRouterKeyChoice
+{
+    HaveKey,
+    NeedKey,
+}
+
 public partial class OpenRouterKeyChoiceDialog : Window
 {
     public OpenRouterKeyChoiceDialog()
