@@ -14,11 +14,11 @@ public partial class SetupStepViewModel : ViewModelBase
     public string Title => Descriptor.Title;
     public string Description => Descriptor.Description;
     public bool MutatesMachine => Descriptor.MutatesMachine;
-    public bool IsOpenRouterKey => Descriptor.Id == "openrouter-key";
-    public bool IsClaudeCode => Descriptor.Id == "claude-code";
+    public bool IsOpenRouterKey => Descriptor.Id == StepIds.OpenRouterKey;
+    public bool IsClaudeCode => Descriptor.Id == StepIds.ClaudeCode;
     public bool IsClaudeCodeAndWindows => IsClaudeCode && OperatingSystem.IsWindows();
-    public bool IsGitHubAccount => Descriptor.Id == "github-account";
-    public bool IsGitStep => Descriptor.Id == "git";
+    public bool IsGitHubAccount => Descriptor.Id == StepIds.GitHubAccount;
+    public bool IsGitStep => Descriptor.Id == StepIds.Git;
     public bool HasCustomAction => IsOpenRouterKey || IsGitHubAccount || IsGitStep;
 
     // One button per row: the key and GitHub rows have their own, the git row the generic one,

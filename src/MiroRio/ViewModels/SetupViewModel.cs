@@ -202,7 +202,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             var result = await _openRouterKeySetup.ObtainKeyAsync();
             if (result.Key is null) { AppendLog(result.ErrorDetail is not null ? $"取得 OpenRouter 金鑰失敗：{result.ErrorDetail}" : "已取消。"); return; }
             _runner.Context.OpenRouterKey = result.Key;
-            var step = Steps.First(s => s.Descriptor.Id == "openrouter-key");
+            var step = Steps.First(s => s.Descriptor.Id == StepIds.OpenRouterKey);
             step.State = StepState.Checking;
             step.Apply(await _runner.DetectAsync(step.Descriptor));
             AppendLog($"{step.Title}：{step.StatusLabel}{FormatDetail(step)}");
@@ -212,7 +212,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             if (step.State == StepState.Ok)
             {
                 await _runner.Context.Ops.SetUserEnvironmentVariablesAsync(MiroRio.Core.Setup.Steps.AnthropicEnvironment.BuildAll(result.Key), CancellationToken.None);
-                var envStep = Steps.FirstOrDefault(s => s.Descriptor.Id == "env-vars");
+                var envStep = Steps.FirstOrDefault(s => s.Descriptor.Id == StepIds.EnvVars);
                 if (envStep is not null)
                 {
                     envStep.State = StepState.Checking;
@@ -248,7 +248,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             if (window.IsMarkedCompleted)
             {
                 await MiroRio.Core.Setup.Steps.GitHubAccountStep.MarkCompletedAsync(_runner.Context, window.DetectedUsername);
-                var step = Steps.FirstOrDefault(s => s.Descriptor.Id == "github-account");
+                var step = Steps.FirstOrDefault(s => s.Descriptor.Id == StepIds.GitHubAccount);
                 if (step is not null)
                 {
                     step.State = StepState.Checking;
@@ -282,7 +282,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             }
 
             // 視窗關閉後，自動重跑一次 Git 步驟的偵測
-            var step = Steps.FirstOrDefault(s => s.Descriptor.Id == "git");
+            var step = Steps.FirstOrDefault(s => s.Descriptor.Id == StepIds.Git);
             if (step is not null)
             {
                 step.State = StepState.Checking;
@@ -300,13 +300,13 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
     private async Task RunStepCoreAsync(SetupStepViewModel step, bool alreadyConfirmed)
     {
         // GitHub 帳號步驟交給指引視窗處理
-        if (step.Descriptor.Id == "github-account")
+        if (step.Descriptor.Id == StepIds.GitHubAccount)
         {
             await OpenGitHubSignupAsync();
             return;
         }
 
-        if (step.Descriptor.Id == "git")
+        if (step.Descriptor.Id == StepIds.Git)
         {
             await OpenGitSshChecklistAsync();
             return;

@@ -245,7 +245,7 @@ public partial class GitSshChecklistDialog : Window
         {
             var kind = ToolOutput.Classify(res);
             SetBadge(StatusBadge66, StatusIcon66, StepStatusType.Failed);
-            if (kind == "publickey-denied")
+            if (kind == ToolOutput.PublicKeyDenied)
             {
                 Detail66Text.Text = "公鑰未新增至 GitHub。請點擊 6-4 複製公鑰並點擊 6-5 貼上。";
             }

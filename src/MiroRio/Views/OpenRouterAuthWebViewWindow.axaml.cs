@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using MiroRio.Core.Api;
+using MiroRio.Core.Setup.Steps;
 
 namespace MiroRio.Views;
 
@@ -51,7 +52,7 @@ public partial class OpenRouterAuthWebViewWindow : Window
                 ErrorText.IsVisible = true;
                 return;
             }
-            if (!key.StartsWith("sk-or-", StringComparison.OrdinalIgnoreCase))
+            if (!key.StartsWith(AnthropicEnvironment.KeyPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 ErrorText.Text = "金鑰格式不符（應為 sk-or- 開頭）。";
                 ErrorText.IsVisible = true;

@@ -21,7 +21,7 @@ public sealed class ConnectivityStep : ISetupStep
 
     // 關鍵：PlannedCommands 不能含原始金鑰。
     public IReadOnlyList<string> PlannedCommands(StepContext context)
-        => ["claude -p \"請用繁體中文回覆一句話證明連線成功\""];
+        => [$"claude -p \"{Prompt}\""];
 
     public async Task<StepOutcome> DetectAsync(StepContext context, CancellationToken ct)
     {
@@ -122,11 +122,11 @@ public sealed class ConnectivityStep : ISetupStep
 
     private static string Explain(string? errorCode, ProcessResult result) => errorCode switch
     {
-        "command-not-found" => "找不到 claude 指令，請先完成「Claude Code CLI」這一步。",
-        "401" => "金鑰被拒絕，請確認 OpenRouter 金鑰完整複製且尚未刪除。",
-        "429" => "已達今日免費額度上限，請明天再試。環境設定本身沒有問題。",
-        "404" => "找不到端點或模型。請確認 ANTHROPIC_BASE_URL 是 https://openrouter.ai/api（結尾不要加 /v1）。",
-        "wrong-provider" => "Claude Code 連到了 Anthropic 而不是 OpenRouter，表示 ANTHROPIC_BASE_URL 沒有生效。",
+        ToolOutput.CommandNotFound => "找不到 claude 指令，請先完成「Claude Code CLI」這一步。",
+        ToolOutput.Unauthorized => "金鑰被拒絕，請確認 OpenRouter 金鑰完整複製且尚未刪除。",
+        ToolOutput.RateLimited => "已達今日免費額度上限，請明天再試。環境設定本身沒有問題。",
+        ToolOutput.NotFound => "找不到端點或模型。請確認 ANTHROPIC_BASE_URL 是 https://openrouter.ai/api（結尾不要加 /v1）。",
+        ToolOutput.WrongProvider => "Claude Code 連到了 Anthropic 而不是 OpenRouter，表示 ANTHROPIC_BASE_URL 沒有生效。",
         _ => ToolOutput.Summarize(result.CombinedOutput),
     };
 }

@@ -65,7 +65,7 @@ public sealed class GitStep : ISetupStep
         }
 
         var errorCode = ToolOutput.Classify(test);
-        return errorCode == "publickey-denied"
+        return errorCode == ToolOutput.PublicKeyDenied
             ? new StepOutcome(StepState.NeedsUserAction, "SSH 金鑰還沒加到 GitHub 帳號，請複製公鑰後貼到 GitHub 設定頁。", parsedVersion, errorCode)
             : new StepOutcome(StepState.Failed, ToolOutput.Summarize(test.CombinedOutput), parsedVersion, errorCode);
     }

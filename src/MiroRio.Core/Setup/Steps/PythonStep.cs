@@ -8,7 +8,7 @@ namespace MiroRio.Core.Setup.Steps;
 /// </summary>
 public sealed class PythonStep : ISetupStep
 {
-    public string Id => "python";
+    public string Id => StepIds.Python;
 
     public static readonly Version MinimumVersion = new(3, 9);
 

@@ -22,7 +22,7 @@ public sealed class VsCodeStep : ISetupStep
 
     private const string BundleName = "Visual Studio Code.app";
 
-    public string Id => "vscode";
+    public string Id => StepIds.VsCode;
 
     public IReadOnlyList<string> PlannedCommands(StepContext context) =>
         context.Ops.Platform == OsPlatform.Windows
