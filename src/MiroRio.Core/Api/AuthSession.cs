@@ -1,5 +1,5 @@
 namespace MiroRio.Core.Api;
 /// <summary>A persisted-and-validated session: the raw token plus the
 /// profile the exchange returned, so a restored session still knows who
-/// it belongs to (spec §3.3).</summary>
+/// it belongs to.</summary>
 public sealed record AuthSession(string Token, UserProfile Profile);

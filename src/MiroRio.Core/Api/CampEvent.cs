@@ -1,7 +1,7 @@
 namespace MiroRio.Core.Api;
 
 /// <summary>
-/// A camp the API knows about, as returned by <c>GET /api/camp-events</c>.
+/// A camp the API knows about, as returned by <c>GET /api/client/events</c>.
 /// Property names match the wire format, giving the default web serialiser
 /// nothing to configure.
 /// </summary>

@@ -11,13 +11,13 @@ public interface IAuthService
     AuthSession? Current { get; }
 
     /// <summary>Restore from ITokenStore and confirm via the token-exchange
-    /// validation probe (spec §3.3): a stored token is only proven
+    /// validation probe: a stored token is only proven
     /// once it returns 200 — corruption → stored-token-corrupt (caller
     /// clears and re-auths), revocation/expiry (401/403) → session expired,
     /// offline → preserve the token and retry.</summary>
     Task<AuthSession?> TryRestoreAsync(CancellationToken ct = default);
 
-    /// <summary>Full PKCE + loopback sign-in (spec §2.1).</summary>
+    /// <summary>Full PKCE + loopback sign-in.</summary>
     Task<AuthSession> SignInAsync(CancellationToken ct = default);
 
     /// <summary>Clears the token and the cached session.</summary>

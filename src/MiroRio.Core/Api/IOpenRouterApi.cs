@@ -6,6 +6,6 @@ public interface IOpenRouterApi
     /// key as a Bearer token.</summary>
     Task<KeyValidation> ValidateKeyAsync(string apiKey, CancellationToken ct = default);
 
-    /// <summary>Server-side PKCE code->key exchange (spec §2.2 step 6).</summary>
+    /// <summary>Server-side PKCE code->key exchange.</summary>
     Task<OAuthExchangeResult> ExchangeCodeAsync(string code, string codeVerifier, CancellationToken ct = default);
 }

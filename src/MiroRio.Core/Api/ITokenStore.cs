@@ -1,7 +1,7 @@
 namespace MiroRio.Core.Api;
 /// <summary>Platform-abstracted holder of one opaque blob keyed by a single
-/// string (spec §4.3). Callers treat the blob as opaque —
-/// historically the bare token, now the stored-session JSON (spec §3.3).</summary>
+/// string. Callers treat the blob as opaque —
+/// historically the bare token, now the stored-session JSON.</summary>
 public interface ITokenStore
 {
     /// <summary>Returns the stored blob, or <c>null</c> when none is stored or the store lost

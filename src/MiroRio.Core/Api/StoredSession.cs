@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 namespace MiroRio.Core.Api;
-/// <summary>Pure helpers for the stored-session blob (spec §3.3): the exchange JSON is
+/// <summary>Pure helpers for the stored-session blob: the exchange JSON is
 /// richer than the old bare token, so it is stored whole under one versioned
 /// key with its own migration seam.</summary>
 public static class StoredSession
@@ -15,7 +15,7 @@ public static class StoredSession
     /// <summary>Deserialises a stored blob, or <c>null</c> when it cannot be trusted.</summary>
     /// <remarks>Every non-current shape fails closed rather than throwing: the blob
     /// is always re-validated before use ("a stored token is
-    /// only proven once it returns 200", spec §3.3), so discarding is always
+    /// only proven once it returns 200"), so discarding is always
     /// safe and the only alternative would crash launch.</remarks>
     public static AuthSession? Deserialize(string stored)
     {

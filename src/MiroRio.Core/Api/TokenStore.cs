@@ -1,6 +1,6 @@
 using MiroRio.Core.Platform;
 namespace MiroRio.Core.Api;
-/// <summary>Factory toggling platform credential stores (spec §4.3): DPAPI
+/// <summary>Factory toggling platform credential stores: DPAPI
 /// on Windows, Keychain on macOS; other platforms are unsupported (MiroRio is Windows + macOS only).</summary>
 public static class TokenStore
 {

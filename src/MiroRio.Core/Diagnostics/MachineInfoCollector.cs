@@ -7,7 +7,7 @@ using MiroRio.Core.Platform;
 namespace MiroRio.Core.Diagnostics;
 
 /// <summary>
-/// Gathers this device's `DeviceComputerInfo` (及第 1.11): OS name / version / architecture,
+/// Gathers this device's `MachineInfo`: OS name / version / architecture,
 /// CPU brand, core count, total memory, free disk, chassis vendor / model and network adapters.
 ///
 /// Every probe is best-effort: a field that cannot be read (common under a restricted
@@ -15,7 +15,7 @@ namespace MiroRio.Core.Diagnostics;
 /// </summary>
 public sealed class MachineInfoCollector : IMachineInfoProvider
 {
-    /// <summary>Cap on how many adapters are reported (及第 1.11).</summary>
+    /// <summary>Cap on how many adapters are reported.</summary>
     public const int MaxNetworkAdapters = 8;
 
     // Enough candidates that the prioritised cap still surfaces a Wi-Fi adapter on a busy VM or

@@ -1,6 +1,6 @@
 namespace MiroRio.Core.Platform;
 
-/// <summary>Núcleo puro da resolução de executáveis no PATH.</summary>
+/// <summary>Pure core of resolving an executable on the PATH.</summary>
 internal static class ExecutablePathResolver
 {
     internal static string? Resolve(

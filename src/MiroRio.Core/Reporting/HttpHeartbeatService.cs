@@ -7,7 +7,7 @@ using MiroRio.Core.Diagnostics;
 namespace MiroRio.Core.Reporting;
 
 /// <summary>
-/// <see cref="IHeartbeatService"/> 的真實實作（契約定案 2026-08-12）：`POST /api/client/heartbeat`
+/// <see cref="IHeartbeatService"/> 的真實實作：`POST /api/client/heartbeat`
 /// 帶 Bearer club token（與設定回報同一把 token）。任何失敗一律靜音回 false。
 /// </summary>
 public sealed class HttpHeartbeatService : IHeartbeatService

@@ -1,6 +1,6 @@
 namespace MiroRio.Core.Reporting;
-/// <summary>POST /api/nat-client/heartbeat — site-online analytics only, no
-/// club association (spec §0.4).</summary>
+/// <summary>POST /api/client/heartbeat — site-online analytics only, no
+/// club association.</summary>
 public interface IHeartbeatService
 {
     /// <summary>Sends the heartbeat. Best-effort and analytics-only: returns

@@ -1,5 +1,5 @@
 namespace MiroRio.Core.Reporting;
-/// <summary>POST /api/nat-client/reports — the setup report submission.</summary>
+/// <summary>POST /api/client/setup-report — the setup report submission.</summary>
 public interface IReportService
 {
     /// <summary>Serializes <paramref name="report"/> and submits it.</summary>

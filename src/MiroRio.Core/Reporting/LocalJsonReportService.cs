@@ -4,7 +4,7 @@ namespace MiroRio.Core.Reporting;
 
 /// <summary>
 /// 把 report 存成一個 JSON 檔（給助教抓掛成附件，或日後手動上傳）。
-/// 不是正常路徑，是回報 endpoint 的備胎（願景 Q8）。
+/// 不是正常路徑，是回報 endpoint 的備胎。
 /// </summary>
 public sealed class LocalJsonReportService : IReportService
 {

@@ -5,7 +5,7 @@ using MiroRio.Core.Setup;
 
 namespace MiroRio.Core.Reporting;
 
-/// <summary>Relatório de um onboarding (snake_case na emissão, conforme o contrato).</summary>
+/// <summary>The report of one setup run (snake_case on the wire, as the contract has it).</summary>
 public sealed record SetupReport(
     [property: JsonPropertyName("event_id")] int? EventId,
     [property: JsonPropertyName("configuration_hash")] string? ConfigurationHash,
@@ -23,7 +23,7 @@ public sealed record SetupReport(
     [property: JsonPropertyName("steps")] IReadOnlyList<StepReport> Steps,
     [property: JsonPropertyName("reported_at")] DateTimeOffset ReportedAt)
 {
-    /// <summary>Opções canônicas da emissão (snake_case, omite nulos).</summary>
+    /// <summary>The canonical serializer options (snake_case, nulls left out).</summary>
     public static JsonSerializerOptions SerializerOptions { get; } = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
@@ -35,7 +35,7 @@ public sealed record SetupReport(
     public string ToJson() => JsonSerializer.Serialize(this, SerializerOptions);
 }
 
-/// <summary>Monta o relatório a partir do contexto e dos resultados do motor.</summary>
+/// <summary>Builds the report from the context and the engine's results.</summary>
 public static class SetupReportBuilder
 {
     public static SetupReport Build(

@@ -3,7 +3,7 @@ using MiroRio.Core.Setup;
 
 namespace MiroRio.Core.Reporting;
 
-/// <summary>Coleta diagnóstico + snapshot do motor e envia o relatório de um onboarding.</summary>
+/// <summary>Collects the diagnostics and the engine's snapshot, and submits the report of one setup run.</summary>
 public sealed class SetupReporter : ISetupReporter
 {
     private readonly SetupEngine engine;

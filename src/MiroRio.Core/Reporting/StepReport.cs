@@ -3,7 +3,7 @@ using MiroRio.Core.Setup;
 
 namespace MiroRio.Core.Reporting;
 
-/// <summary>Resultado declarado de um passo no relatório (snake_case).</summary>
+/// <summary>One step's declared result in the report (snake_case).</summary>
 public sealed record StepReport(
     [property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("state")] StepState State,

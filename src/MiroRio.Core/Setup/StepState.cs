@@ -17,7 +17,7 @@ public enum StepState
     /// confirm a prompt) before it can proceed.</summary>
     NeedsUserAction,
 
-    /// <summary>Already present — Skip, no command, no pre-click (§2.2).</summary>
+    /// <summary>Already present — Skip, no command, no pre-click.</summary>
     Ok,
 
     /// <summary>Execution reported failure.</summary>

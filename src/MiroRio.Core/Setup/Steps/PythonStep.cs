@@ -3,7 +3,7 @@ using MiroRio.Core.Platform;
 namespace MiroRio.Core.Setup.Steps;
 
 /// <summary>
-/// Python 安裝（願景範圍外的 Phase-1 骨架）：確認解譯器存在且版本 ≥ 3.9。protocol 不寫
+/// Python 安裝：確認解譯器存在且版本 ≥ 3.9。protocol 不寫
 /// 機器專屬路徑，因此以 `python3`/`python` 在 PATH 上查找，不硬編路徑。
 /// </summary>
 public sealed class PythonStep : ISetupStep

@@ -5,8 +5,7 @@ namespace MiroRio.Core.Setup.Steps;
 /// <summary>
 /// VS Code（不是硬性依賴）。
 /// <para>
-/// Windows 走 `winget install --id Microsoft.VisualStudioCode`（願景 Q5 定案 2026-08-12：
-/// 只用官方來源，不走 Chocolatey）。
+/// Windows 走 `winget install --id Microsoft.VisualStudioCode`（只用官方來源，不走 Chocolatey）。
 /// </para>
 /// <para>
 /// macOS 直接下載 universal 壓縮檔並用 ditto 解壓到 `/Applications`——不走 Homebrew cask
