@@ -53,8 +53,8 @@ public sealed class EnvironmentVariablesCollector : IEnvironmentVariablesProvide
 
         if (raw.Count == 0) return null;
 
-        var sortedKeys = raw.OrderBy(e => e.Key, StringComparer.OrdinalIgnoreCase).ToList();
-        var variables = sortedKeys
+        var sortedEntries = raw.OrderBy(e => e.Key, StringComparer.OrdinalIgnoreCase).ToList();
+        var variables = sortedEntries
             .Take(MaxVariables)
             .Select(entry => new EnvironmentVariableEntry(entry.Key, Cap(entry.Value)))
             .ToList();
@@ -65,7 +65,7 @@ public sealed class EnvironmentVariablesCollector : IEnvironmentVariablesProvide
         return new EnvironmentVariableScope(
             Path: path,
             Variables: variables,
-            Truncated: sortedKeys.Count > MaxVariables);
+            Truncated: sortedEntries.Count > MaxVariables);
     }
 
     internal static string? Cap(string? value)

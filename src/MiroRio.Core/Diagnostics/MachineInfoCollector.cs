@@ -95,8 +95,8 @@ public sealed class MachineInfoCollector : IMachineInfoProvider
                 if (!string.IsNullOrEmpty(display))
                     return display + " (" + read + ")";
 
-                if (Version.TryParse(read, out var version2))
-                    return (version2.Build >= 22_000 ? "Windows 11" : "Windows 10") + " (" + read + ")";
+                if (Version.TryParse(read, out var parsedVersion))
+                    return (parsedVersion.Build >= 22_000 ? "Windows 11" : "Windows 10") + " (" + read + ")";
 
                 return read;
             }

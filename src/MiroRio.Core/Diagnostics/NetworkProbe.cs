@@ -379,8 +379,7 @@ public sealed class NetworkProbe : INetworkProbe
 
     private static async Task<IReadOnlyList<TracerouteHop>> ResolveHostnamesAsync(IReadOnlyList<TracerouteHop> hops, CancellationToken ct)
     {
-        IEnumerable<string> addresses = hops.Select(hop => hop.Address).OfType<string>().Distinct();
-        List<string> distinctAddresses = addresses.ToList();
+        List<string> distinctAddresses = hops.Select(hop => hop.Address).OfType<string>().Distinct().ToList();
         if (distinctAddresses.Count == 0)
         {
             return hops;

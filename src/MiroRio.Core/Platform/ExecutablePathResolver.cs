@@ -15,12 +15,12 @@ internal static class ExecutablePathResolver
             return null;
         }
 
-        if (System.IO.Path.IsPathRooted(executable) || executable.Contains('/') || executable.Contains('\\'))
+        if (Path.IsPathRooted(executable) || executable.Contains('/') || executable.Contains('\\'))
         {
             return null;
         }
 
-        var candidateNames = System.IO.Path.HasExtension(executable) ? (IReadOnlyList<string>)[""] : extensions;
+        var candidateExtensions = Path.HasExtension(executable) ? (IReadOnlyList<string>)[""] : extensions;
 
         foreach (var directory in path.Split(separator, StringSplitOptions.RemoveEmptyEntries))
         {
@@ -30,12 +30,12 @@ internal static class ExecutablePathResolver
                 continue;
             }
 
-            foreach (var extension in candidateNames)
+            foreach (var extension in candidateExtensions)
             {
                 string fullPath;
                 try
                 {
-                    fullPath = System.IO.Path.Combine(location, executable + extension);
+                    fullPath = Path.Combine(location, executable + extension);
                 }
                 catch (ArgumentException)
                 {

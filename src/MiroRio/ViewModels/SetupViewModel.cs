@@ -64,12 +64,12 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
         {
             _periodicReportTimer = new Timer(_ =>
             {
-                Avalonia.Threading.Dispatcher.UIThread.Post(async () => await ReportAsync());
+                Dispatcher.UIThread.Post(async () => await ReportAsync());
             }, null, TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(2));
 
             _relativeTimeTimer = new Timer(_ =>
             {
-                Avalonia.Threading.Dispatcher.UIThread.Post(UpdateReportStatusText);
+                Dispatcher.UIThread.Post(UpdateReportStatusText);
             }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         }
     }
@@ -211,7 +211,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             // 金鑰步驟就緒後，自動將 Anthropic 環境變數寫入使用者層級
             if (step.State == StepState.Ok)
             {
-                await _runner.Context.Ops.SetUserEnvironmentVariablesAsync(MiroRio.Core.Setup.Steps.AnthropicEnvironment.BuildAll(result.Key), CancellationToken.None);
+                await _runner.Context.Ops.SetUserEnvironmentVariablesAsync(AnthropicEnvironment.BuildAll(result.Key), CancellationToken.None);
                 var envStep = Steps.FirstOrDefault(s => s.Descriptor.Id == StepIds.EnvVars);
                 if (envStep is not null)
                 {
@@ -247,7 +247,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             // 若使用者標記已完成帳號註冊
             if (window.IsMarkedCompleted)
             {
-                await MiroRio.Core.Setup.Steps.GitHubAccountStep.MarkCompletedAsync(_runner.Context, window.DetectedUsername);
+                await GitHubAccountStep.MarkCompletedAsync(_runner.Context, window.DetectedUsername);
                 var step = Steps.FirstOrDefault(s => s.Descriptor.Id == StepIds.GitHubAccount);
                 if (step is not null)
                 {

@@ -142,7 +142,7 @@ public partial class GitSshChecklistDialog : Window
         if (_context == null) return;
         var ops = _context.Ops;
 
-        if (ops.Platform == Core.Platform.OsPlatform.Windows)
+        if (ops.Platform == OsPlatform.Windows)
         {
             Detail61Text.Text = "正在透過 winget 安裝 Git…";
             await ops.RunAsync("winget", new[] { "install", "--id", "Git.Git", "-e", "--accept-source-agreements", "--accept-package-agreements" });
