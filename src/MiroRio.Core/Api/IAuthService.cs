@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 namespace MiroRio.Core.Api;
 /// <summary>The OAuth surface of the API contract: PKCE, the loopback
 /// listener, and the exchange wrapper. Platform divergence lives entirely

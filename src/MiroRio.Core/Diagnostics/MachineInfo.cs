@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace MiroRio.Core.Diagnostics;
 
 public sealed record OsInfo(string Platform, string Version, string Arch);
@@ -16,7 +18,7 @@ public sealed record HardwareInfo(
     IReadOnlyList<NetworkAdapterInfo>? NetworkAdapters = null);
 
 public sealed record MachineInfo(
-    [property: System.Text.Json.Serialization.JsonPropertyName("machine_id")] string MachineId,
-    [property: System.Text.Json.Serialization.JsonPropertyName("hostname")] string Hostname,
-    [property: System.Text.Json.Serialization.JsonPropertyName("os")] OsInfo Os,
-    [property: System.Text.Json.Serialization.JsonPropertyName("hardware")] HardwareInfo Hardware);
+    [property: JsonPropertyName("machine_id")] string MachineId,
+    [property: JsonPropertyName("hostname")] string Hostname,
+    [property: JsonPropertyName("os")] OsInfo Os,
+    [property: JsonPropertyName("hardware")] HardwareInfo Hardware);
