@@ -112,6 +112,21 @@ public sealed class AppTests
     }
 
     [Fact]
+    public async Task A_detection_that_throws_leaves_no_step_checking()
+    {
+        using var ops = new FakeOps();
+        ops.UserVariables["ANTHROPIC_AUTH_TOKEN"] = "sk-or-v1-0123456789abcdef";
+        var engine = new SetupEngine(SetupSteps.CreateAll(new OpenRouterApi(new FakeHttp(0, failure: new InvalidOperationException("壞了")).Client())), ops);
+        var host = new FakeHost();
+        using var setup = new SetupViewModel(engine, host, host, host, Plan);
+
+        await setup.DetectAllAsync();
+
+        Assert.All(setup.Steps, step => Assert.Equal(StepState.Unknown, step.State));
+        Assert.Contains("檢測發生錯誤：壞了", setup.LogText);
+    }
+
+    [Fact]
     public async Task Running_or_installing_asks_first_with_the_exact_commands_and_a_refusal_skips()
     {
         using var ops = new FakeOps();

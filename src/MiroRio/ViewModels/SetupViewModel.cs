@@ -92,7 +92,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
             }
             AppendLog("檢測完成。");
         }
-        catch (Exception ex) { AppendLog($"檢測發生錯誤：{ex.Message}"); }
+        catch (Exception ex) { AppendLog($"檢測發生錯誤：{ex.Message}"); ResetChecking(); }
         finally { IsBusy = false; }
         await ReportAsync();
     }
@@ -222,7 +222,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
                 }
             }
         }
-        catch (Exception ex) { AppendLog($"取得金鑰時發生錯誤：{ex.Message}"); }
+        catch (Exception ex) { AppendLog($"取得金鑰時發生錯誤：{ex.Message}"); ResetChecking(); }
         finally { IsBusy = false; }
         await ReportAsync();
     }
@@ -261,6 +261,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
         catch (Exception ex)
         {
             AppendLog($"無法開啟 GitHub 指引視窗：{ex.Message}");
+            ResetChecking();
         }
     }
 
@@ -294,6 +295,7 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
         catch (Exception ex)
         {
             AppendLog($"無法開啟 Git & SSH 檢測視窗：{ex.Message}");
+            ResetChecking();
         }
     }
 
@@ -399,6 +401,12 @@ public partial class SetupViewModel : ViewModelBase, IDisposable
     {
         var done = Steps.Count(s => s.State == StepState.Ok);
         ProgressSummary = $"{done} / {Steps.Count} 項完成";
+    }
+
+    /// <summary>A detection that threw leaves the steps it had not finished unprobed, not checking forever.</summary>
+    private void ResetChecking()
+    {
+        foreach (var step in Steps.Where(s => s.State == StepState.Checking)) step.State = StepState.Unknown;
     }
 
     private void AppendLog(string line)

@@ -130,8 +130,8 @@ public partial class GitSshChecklistDialog : Window
             SetBadge(StatusBadge64, StatusIcon64, StepStatusType.Warning);
         }
 
-        // Step 6-5: Paste key on GitHub
-        SetBadge(StatusBadge65, StatusIcon65, hasKey ? StepStatusType.Ok : StepStatusType.Warning);
+        // Step 6-5: Paste key on GitHub (only the 6-6 test below can confirm it)
+        SetBadge(StatusBadge65, StatusIcon65, StepStatusType.Warning);
 
         // Step 6-6: Test SSH
         await TestSshConnectionAsync(silent: true);
