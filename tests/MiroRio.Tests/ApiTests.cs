@@ -70,6 +70,19 @@ public sealed class ApiTests
     public void A_stored_blob_that_cannot_be_trusted_is_dropped(string blob) => Assert.Null(StoredSession.Deserialize(blob));
 
     [Fact]
+    public async Task A_keychain_that_refuses_the_session_fails_the_save()
+    {
+        using var ops = new FakeOps();
+        var command = "security add-generic-password -s mirorio -a api-token -w blob -U";
+        ops.Answers[command] = FakeOps.Fail("User interaction is not allowed.");
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => new KeychainTokenStore(ops).SaveAsync("blob"));
+        Assert.EndsWith("User interaction is not allowed.", refused.Message);
+
+        ops.Answers[command] = FakeOps.Ok("");
+        await new KeychainTokenStore(ops).SaveAsync("blob");
+    }
+
+    [Fact]
     public void Stored_session_round_trips() => Assert.Equal(Session, StoredSession.Deserialize(StoredSession.Serialize(Session)));
 
     [Fact]

@@ -44,6 +44,19 @@ public sealed class DiagnosticsTests
     }
 
     [Fact]
+    public async Task The_shell_version_is_that_of_the_shell_named()
+    {
+        using var ops = new FakeOps();
+        ops.Answers["printf %s \"$SHELL\""] = FakeOps.Ok("/bin/bash");
+        ops.Answers["/bin/bash --version"] = FakeOps.Ok("GNU bash, version 5.2.15(1)-release\nCopyright");
+        ops.Answers["zsh --version"] = FakeOps.Ok("zsh 5.9");
+
+        var (environment, _) = await new EnvironmentInfoCollector(ops).CollectAsync();
+
+        Assert.Equal(("/bin/bash", "GNU bash, version 5.2.15(1)-release"), (environment.Shell, environment.ShellVersion));
+    }
+
+    [Fact]
     public async Task Variables_are_capped_per_value_and_per_scope_and_empty_scopes_are_null()
     {
         using var ops = new FakeOps();

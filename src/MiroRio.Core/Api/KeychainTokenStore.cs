@@ -18,8 +18,11 @@ public sealed class KeychainTokenStore : ITokenStore
         return t.Length == 0 ? null : t;
     }
 
-    public async Task SaveAsync(string token, CancellationToken ct = default) =>
-        await _ops.RunAsync("security", ["add-generic-password", "-s", Service, "-a", Account, "-w", token, "-U"], ct: ct);
+    public async Task SaveAsync(string token, CancellationToken ct = default)
+    {
+        var result = await _ops.RunAsync("security", ["add-generic-password", "-s", Service, "-a", Account, "-w", token, "-U"], ct: ct);
+        if (!result.Success) throw new InvalidOperationException("無法將登入資訊存入鑰匙圈：" + result.CombinedOutput.Trim());
+    }
 
     public async Task ClearAsync(CancellationToken ct = default) =>
         await _ops.RunAsync("security", ["delete-generic-password", "-s", Service, "-a", Account], ct: ct);

@@ -92,8 +92,9 @@ public sealed class EnvironmentInfoCollector : IEnvironmentInfoProvider
         }
 
         ProcessResult shell = await this.ops.RunShellAsync("printf %s \"$SHELL\"", ct: ct);
-        ProcessResult zsh = await this.ops.RunAsync("zsh", ["--version"], ct: ct);
-        return (Trimmed(shell), Trimmed(zsh));
+        string? shellPath = Trimmed(shell);
+        ProcessResult shellVersion = await this.ops.RunAsync(shellPath ?? "zsh", ["--version"], ct: ct);
+        return (shellPath, Trimmed(shellVersion));
     }
 
     private async Task<bool?> IsElevatedAsync(bool isWindows, CancellationToken ct)
