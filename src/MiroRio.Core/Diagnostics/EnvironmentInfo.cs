@@ -93,8 +93,7 @@ public sealed class EnvironmentInfoCollector : IEnvironmentInfoProvider
 
         ProcessResult shell = await this.ops.RunShellAsync("printf %s \"$SHELL\"", ct: ct);
         string? shellPath = Trimmed(shell);
-        ProcessResult shellVersion = await this.ops.RunAsync(shellPath ?? "zsh", ["--version"], ct: ct);
-        return (shellPath, Trimmed(shellVersion));
+        return (shellPath, await FirstLineAsync(shellPath ?? "zsh", ["--version"], ct));
     }
 
     private async Task<bool?> IsElevatedAsync(bool isWindows, CancellationToken ct)
